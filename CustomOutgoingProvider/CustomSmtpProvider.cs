@@ -115,10 +115,10 @@ namespace CustomOutgoingProvider
             FilterExpression FilterExp = new FilterExpression();
 
             FilterExp.AddCondition("new_isrouterapplicable", ConditionOperator.Equal, true);
-            int emailCount = this.ProviderConfiguration.ConfigNodeReader.GetCheckedIntValue
+            int emailRouter = this.ProviderConfiguration.ConfigNodeReader.GetCheckedIntValue
                 ("EmailRouter", 1, 0,
                 Int32.MaxValue, true);
-            FilterExp.AddCondition("new_emailrouter", ConditionOperator.Equal, emailCount);
+            FilterExp.AddCondition("new_emailrouter", ConditionOperator.Equal, emailRouter);
             FilterExp.AddCondition("deliveryattempts", ConditionOperator.Equal, 0);
             FilterExp.AddCondition("statuscode", ConditionOperator.Equal, 6);
             
@@ -145,10 +145,10 @@ namespace CustomOutgoingProvider
             FilterExpression FilterExp = new FilterExpression();
 
             FilterExp.AddCondition("new_isrouterapplicable", ConditionOperator.Equal, true);
-            int emailCount = this.ProviderConfiguration.ConfigNodeReader.GetCheckedIntValue
+            int emailRouter = this.ProviderConfiguration.ConfigNodeReader.GetCheckedIntValue
                 ("EmailRouter", 1, 0,
                 Int32.MaxValue, true);
-            FilterExp.AddCondition("new_emailrouter", ConditionOperator.Equal, emailCount);
+            FilterExp.AddCondition("new_emailrouter", ConditionOperator.Equal, emailRouter);
             FilterExp.AddCondition("deliveryattempts", ConditionOperator.GreaterThan, 0);
             FilterExp.AddCondition("statuscode", ConditionOperator.Equal, 6);
             FilterExp.AddCondition("modifiedon", ConditionOperator.LessThan, GetPendingDelay().ToString("u", CultureInfo.InvariantCulture));      
@@ -174,10 +174,10 @@ namespace CustomOutgoingProvider
                                        "description", "prioritycode", "activityid", "modifiedon");
             FilterExpression FilterExp = new FilterExpression();
             FilterExp.AddCondition("new_isrouterapplicable", ConditionOperator.Equal, true);
-            int emailCount = this.ProviderConfiguration.ConfigNodeReader.GetCheckedIntValue
+            int emailRouter = this.ProviderConfiguration.ConfigNodeReader.GetCheckedIntValue
                 ("EmailRouter", 1, 0,
                 Int32.MaxValue, true);
-            FilterExp.AddCondition("new_emailrouter", ConditionOperator.Equal, emailCount);
+            FilterExp.AddCondition("new_emailrouter", ConditionOperator.Equal, emailRouter);
             FilterExp.AddCondition("deliveryattempts", ConditionOperator.GreaterThan, 0);
             FilterExp.AddCondition("statuscode", ConditionOperator.Equal, 7);
             FilterExp.AddCondition("modifiedon", ConditionOperator.LessThan, GetSendingDelay().ToString("u", CultureInfo.InvariantCulture));       

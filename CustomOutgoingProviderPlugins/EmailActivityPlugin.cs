@@ -61,8 +61,8 @@ namespace CustomOutgoingProviderPlugins
 
 
         OptionSetValue emailRouter = null;
-        int eAA = 1;
-        int oedm = 2;
+        int emailRouterAccessApproval = 1;
+        int outgoingEmailDeliveryMethod = 2;
         EntityReference from = (EntityReference)fromCollection[0]["partyid"];
 
         if (string.Equals(from.LogicalName, "systemuser", StringComparison.OrdinalIgnoreCase))
@@ -71,8 +71,8 @@ namespace CustomOutgoingProviderPlugins
           Entity systemUser = orgService.Retrieve("systemuser", from.Id,
             new ColumnSet("new_emailrouter", "outgoingemaildeliverymethod", "emailrouteraccessapproval"));
           emailRouter = systemUser.Attributes.Contains("new_emailrouter") ? (OptionSetValue)systemUser["new_emailrouter"] : null;
-          eAA = systemUser.Attributes.Contains("emailrouteraccessapproval") ? ((OptionSetValue)systemUser["emailrouteraccessapproval"]).Value : 1;
-          oedm = systemUser.Attributes.Contains("outgoingemaildeliverymethod") ? ((OptionSetValue)systemUser["outgoingemaildeliverymethod"]).Value : 2;
+          emailRouterAccessApproval = systemUser.Attributes.Contains("emailrouteraccessapproval") ? ((OptionSetValue)systemUser["emailrouteraccessapproval"]).Value : 1;
+          outgoingEmailDeliveryMethod = systemUser.Attributes.Contains("outgoingemaildeliverymethod") ? ((OptionSetValue)systemUser["outgoingemaildeliverymethod"]).Value : 2;
         }
         else
         {
@@ -81,8 +81,8 @@ namespace CustomOutgoingProviderPlugins
             tracingService.Trace("From is Queue");
             Entity queue = orgService.Retrieve("queue", from.Id, new ColumnSet("new_emailrouter", "outgoingemaildeliverymethod", "emailrouteraccessapproval"));
             emailRouter = queue.Attributes.Contains("new_emailrouter") ? (OptionSetValue)queue["new_emailrouter"] : null;
-            eAA = queue.Attributes.Contains("emailrouteraccessapproval") ? ((OptionSetValue)queue["emailrouteraccessapproval"]).Value : 1;
-            oedm = queue.Attributes.Contains("outgoingemaildeliverymethod") ? ((OptionSetValue)queue["outgoingemaildeliverymethod"]).Value : 2;
+            emailRouterAccessApproval = queue.Attributes.Contains("emailrouteraccessapproval") ? ((OptionSetValue)queue["emailrouteraccessapproval"]).Value : 1;
+            outgoingEmailDeliveryMethod = queue.Attributes.Contains("outgoingemaildeliverymethod") ? ((OptionSetValue)queue["outgoingemaildeliverymethod"]).Value : 2;
           }
           else
           {
@@ -102,18 +102,18 @@ namespace CustomOutgoingProviderPlugins
 
         if (!_checkEmailAddressApproval)
         {
-          eAA = 1;
+          emailRouterAccessApproval = 1;
         }
 
         if (emailActivity.Attributes.Contains("new_isrouterapplicable"))
         {
-          emailActivity["new_isrouterapplicable"] = (eAA == 1
-                && oedm == 2);
+          emailActivity["new_isrouterapplicable"] = (emailRouterAccessApproval == 1
+                && outgoingEmailDeliveryMethod == 2);
         }
         else
         {
-          emailActivity.Attributes.Add("new_isrouterapplicable", (eAA == 1
-                && oedm == 2));
+          emailActivity.Attributes.Add("new_isrouterapplicable", (emailRouterAccessApproval == 1
+                && outgoingEmailDeliveryMethod == 2));
         }
       }
     }
