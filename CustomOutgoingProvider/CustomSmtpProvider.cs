@@ -26,7 +26,7 @@ namespace CustomOutgoingProvider
             _delayedEmailsRetrieved = DateTime.MinValue;
         }
 
-        protected override System.Net.Mail.SmtpClient RetrieveConfiguredSmtpClient()
+        protected override SmtpClient RetrieveConfiguredSmtpClient()
         {
             /// Return cached SmtpClient instance or create a new one.
             return this.ConfiguredSmtpClient;
@@ -34,7 +34,7 @@ namespace CustomOutgoingProvider
 
         protected override Entity RetrieveNextMessageInternal()
         {
-            Microsoft.Xrm.Sdk.Entity nextEmail = null;
+            Entity nextEmail = null;
 
             if (null != _emails)
             {
